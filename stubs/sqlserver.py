@@ -141,8 +141,9 @@ class Session(socketserver.BaseRequestHandler):
             self.db = sqlite3.connect(os.path.join(DATA, '%d.db' % row[0]), isolation_level=None)
             self.db.execute('ATTACH DATABASE ? AS sys', (os.path.join(DATA, 'sys.db'),))
             self.db.execute("CREATE TEMP VIEW sysobjects AS SELECT name COLLATE NOCASE AS name, "
-                            "'U' COLLATE NOCASE AS xtype FROM main.sqlite_master "
-                            "WHERE type = 'table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'")
+                            "CASE type WHEN 'view' THEN 'V' ELSE 'U' END COLLATE NOCASE AS xtype "
+                            "FROM main.sqlite_master WHERE type IN ('table', 'view') "
+                            "AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'")
         except SqlError as e:
             self.send(error(e) + done(0x02))
             return False
