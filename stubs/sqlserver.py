@@ -37,8 +37,10 @@ def envchange(kind, new, old):
 
 
 def error(e):
+    """ERROR token for a SqlError, or for an SQLite error as a general failure of class 16."""
     text = str(e)
-    body = (struct.pack('<iBBH', e.number, 1, e.severity, len(text)) + text.encode('utf-16-le')
+    number, severity = getattr(e, 'number', 50000), getattr(e, 'severity', 16)
+    body = (struct.pack('<iBBH', number, 1, severity, len(text)) + text.encode('utf-16-le')
             + b_varchar('localhost') + b_varchar('') + struct.pack('<i', 1))
     return struct.pack('<BH', 0xAA, len(body)) + body
 
@@ -182,9 +184,7 @@ class Session(socketserver.BaseRequestHandler):
                                          "Choose a different database name." % name)
                 return done(token=token)
             cursor = self.db.execute(sql, params)
-        except sqlite3.Error as e:
-            return error(SqlError(50000, str(e))) + done(0x02, token=token)
-        except SqlError as e:
+        except (sqlite3.Error, SqlError) as e:
             return error(e) + done(0x02, token=token)
         if cursor.description is None:
             return done(0x10, 0xC3, cursor.rowcount, token) if cursor.rowcount >= 0 else done(token=token)
