@@ -12,6 +12,7 @@ import struct
 
 PASSWORD = os.environ['MSSQL_SA_PASSWORD']
 DATA = os.environ['SQLSERVER_DATA']
+CATALOG = os.path.join(DATA, 'sys.db')
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
 CREATE_DATABASE = re.compile(r'\s*CREATE\s+DATABASE\s+\[((?:[^\]]|\]\])*)\]\s*;?\s*$', re.I)
 DESCRIPTOR = struct.pack('<Q', 1)
@@ -47,7 +48,7 @@ def error(e):
 
 def catalog():
     os.makedirs(DATA, exist_ok=True)
-    db = sqlite3.connect(os.path.join(DATA, 'sys.db'))
+    db = sqlite3.connect(CATALOG)
     db.execute('CREATE TABLE IF NOT EXISTS databases '
                '(database_id INTEGER PRIMARY KEY, name TEXT UNIQUE COLLATE NOCASE)')
     db.execute("INSERT OR IGNORE INTO databases VALUES (1, 'master')")
@@ -133,15 +134,15 @@ class Session(socketserver.BaseRequestHandler):
         try:
             if user != 'sa' or password.decode('utf-16-le') != PASSWORD:
                 raise SqlError(18456, "Login failed for user '%s'." % user, 14)
-            self.db = sqlite3.connect(os.path.join(DATA, 'sys.db'), isolation_level=None)
-            row = self.db.execute('SELECT database_id, name FROM databases WHERE name = ?',
-                                  (database,)).fetchone()
+            databases = sqlite3.connect(CATALOG)
+            row = databases.execute('SELECT database_id, name FROM databases WHERE name = ?',
+                                    (database,)).fetchone()
+            databases.close()
             if row is None:
                 raise SqlError(4060, 'Cannot open database "%s" requested by the login. '
                                      'The login failed.' % database, 11)
-            self.db.close()
             self.db = sqlite3.connect(os.path.join(DATA, '%d.db' % row[0]), isolation_level=None)
-            self.db.execute('ATTACH DATABASE ? AS sys', (os.path.join(DATA, 'sys.db'),))
+            self.db.execute('ATTACH DATABASE ? AS sys', (CATALOG,))
             self.db.execute("CREATE TEMP VIEW sysobjects AS SELECT name COLLATE NOCASE AS name, "
                             "CASE type WHEN 'view' THEN 'V' ELSE 'U' END COLLATE NOCASE AS xtype "
                             "FROM main.sqlite_master WHERE type IN ('table', 'view') "
