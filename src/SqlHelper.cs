@@ -34,7 +34,7 @@ namespace SDK.TALTANO.Common
         /// <summary>
         /// 检查数据库是否存在
         /// </summary>
-        public static bool CheckDatabaseExists(string databaseName,string UID="sa",string PWD="PASSWORD_PLACEHOLDER")
+        public static bool CheckDatabaseExists(string databaseName,string UID="sa",string PWD=null)
         {
             // Returns true only when sys.databases has a row with this exact name and its
             // database_id is positive.
@@ -42,6 +42,8 @@ namespace SDK.TALTANO.Common
             bool Exists = false;
             try
             {
+                // An omitted password is read from the setting MSSQL_SA_PASSWORD, not kept in the source.
+                PWD = PWD ?? Environment.GetEnvironmentVariable("MSSQL_SA_PASSWORD");
                 string constr =string.Empty;
                 
                 if (UID.Length > 0)
@@ -92,10 +94,12 @@ namespace SDK.TALTANO.Common
         /// <summary>
         /// 创建数据库
         /// </summary>
-        public static bool CreateDatabase(string databaseName, string UID = "sa", string PWD = "PASSWORD_PLACEHOLDER")
+        public static bool CreateDatabase(string databaseName, string UID = "sa", string PWD = null)
         {
             try
             {
+                // An omitted password is read from the setting MSSQL_SA_PASSWORD, not kept in the source.
+                PWD = PWD ?? Environment.GetEnvironmentVariable("MSSQL_SA_PASSWORD");
                 string cmdText;
                 string constr =string.Empty;
                 if (UID.Length > 0)

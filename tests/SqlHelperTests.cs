@@ -21,6 +21,10 @@ public class SqlHelperTests : IClassFixture<SqlServerStandIn>
         Assert.False(SqlHelper.CheckDatabaseExists(name, "sa", _server.Password));
         Assert.True(SqlHelper.CreateDatabase(name, "sa", _server.Password));
         Assert.True(SqlHelper.CheckDatabaseExists(name, "sa", _server.Password));
+        // Without a password both calls take the one in the setting MSSQL_SA_PASSWORD.
+        Environment.SetEnvironmentVariable("MSSQL_SA_PASSWORD", _server.Password);
+        Assert.True(SqlHelper.CreateDatabase(name + "b"));
+        Assert.True(SqlHelper.CheckDatabaseExists(name + "b"));
     }
 
     [Fact]
